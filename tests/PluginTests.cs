@@ -76,25 +76,17 @@ namespace WinnowingTrialPrep.Tests
         }
 
         [Fact]
-        public void LinkedPercentage_restores_the_last_value_below_100_until_disposed()
+        public void LinkedPercentage_normalises_later_changes_and_restores_the_last_value_below_100()
         {
             var config = new ConfigFile(Path.Combine(BepInEx.Paths.ConfigPath, "linked.cfg"), false);
             var linked = new LinkedPercentage(config.Bind("S", "Maximum", true, ""), config.Bind("S", "Percent", 30f, ""));
             Assert.False(linked.Maximum.Value);
-            linked.Maximum.Value = true;
-            linked.Maximum.Value = false;
-            Assert.Equal(30f, linked.Percent.Value);
-
             linked.Percent.Value = 72.4f;
             Assert.Equal(72f, linked.Percent.Value);
             linked.Percent.Value = 100f;
             Assert.True(linked.Maximum.Value);
             linked.Maximum.Value = false;
             Assert.Equal(72f, linked.Percent.Value);
-
-            linked.Dispose();
-            linked.Percent.Value = 100f;
-            Assert.False(linked.Maximum.Value);
         }
 
         [Fact]

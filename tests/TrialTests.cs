@@ -61,6 +61,11 @@ namespace WinnowingTrialPrep.Tests
             var lost = Trial(Regular);
             lost.enabled = false;
             Assert.False(lost.GetComponent<TrialPreparation>().enabled);
+            var running = Trial(Regular);
+            running.trialControllerState = TrialController.TrialControllerState.Active;
+            var newcomer = Player("Newcomer");
+            Step(20);
+            Assert.Equal(40f, Health(newcomer));
 
             NetworkServer.active = false;
             var client = Trial(Regular);
