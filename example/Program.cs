@@ -65,6 +65,7 @@ PlayTrial("Trial of the Abyss", typeof(TrialQuestSurvivorMonstersOffMap));
 
 // 4. Unload.
 UnityEngine.Object.Destroy(loader);
+Console.WriteLine("\nPlugin unloaded.");
 return 0;
 
 static void PlayTrial(string title, Type quest)
