@@ -37,7 +37,7 @@ namespace RiskOfOptions
 
         /// <summary>For hosts and tests: opens the mod's page, building every option's control in the order added.</summary>
         public static List<ModSetting> OpenMenu(string modGuid) =>
-            Pages[modGuid].options.Select(option => option.CreateOptionGameObject(new GameObject("prefab"), null).GetComponent<ModSetting>()).ToList();
+            Pages[modGuid].options.Select(option => option.CreateOptionGameObject(null, null).GetComponent<ModSetting>()).ToList();
     }
 }
 
