@@ -180,9 +180,9 @@ namespace BepInEx.Configuration
                 foreach (var raw in File.ReadAllLines(configPath))
                 {
                     var line = raw.Trim();
+                    int equals = line.IndexOf('=');
                     if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                    else if (!line.StartsWith("#") && line.IndexOf('=') > 0)
-                        saved[(section, line.Substring(0, line.IndexOf('=')).Trim())] = line.Substring(line.IndexOf('=') + 1).Trim();
+                    else if (!line.StartsWith("#") && equals > 0) saved[(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
                 }
             }
             if (saveOnInit) Save();
