@@ -1,7 +1,4 @@
-using System;
 using System.Collections.Generic;
-using BepInEx.Bootstrap;
-using RoR2;
 
 namespace WinnowingTrialPrep
 {

@@ -1,4 +1,3 @@
-using BepInEx.Logging;
 using RoR2;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using EntityStates;
-using RoR2.Items;
 using UnityEngine;
 using UnityEngine.Events;
 
